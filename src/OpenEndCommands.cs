@@ -12,6 +12,8 @@ using Autodesk.Windows;
 using Exception = System.Exception;
 
 [assembly: CommandClass(typeof(Plant3DOpenEndMarker.OpenEndCommands))]
+[assembly: CommandClass(typeof(Plant3DOpenEndMarker.Commands.MarkerColorCommand))]
+[assembly: CommandClass(typeof(Plant3DOpenEndMarker.Commands.OpenEndLicenseCommand))]
 
 namespace Plant3DOpenEndMarker
 {
@@ -182,7 +184,7 @@ namespace Plant3DOpenEndMarker
             Editor editor = document.Editor;
             Database database = document.Database;
 
-            if (!LicenseManager.EnsureFeatureAccess(editor, interactive: true))
+            if (!LicenseManager.EnsureFeatureAccess(editor, consumeTrialUse: true))
             {
                 return;
             }

@@ -24,7 +24,7 @@ public sealed class OpenEndLicenseCommand
         global::Autodesk.AutoCAD.EditorInput.Editor? editor = document?.Editor;
         // Access is checked before the editor test, so the check runs even with no open drawing;
         // only the message is skipped.
-        LicenseAccessDecision decision = LicenseManager.CheckAccess(startTrialIfMissing: false);
+        LicenseAccessDecision decision = LicenseManager.CheckAccess(consumeTrialUse: false);
         if (editor is null)
         {
             return;
