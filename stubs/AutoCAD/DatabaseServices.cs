@@ -39,8 +39,6 @@ public readonly record struct ObjectId
 
     internal DBObject? Object { get; }
 
-    public bool IsNull => Object == null;
-
     public override string ToString() => "(" + (Object?.Handle.ToString() ?? "0") + ")";
 }
 
@@ -57,16 +55,12 @@ public readonly struct TypedValue
     public object Value { get; }
 }
 
-public sealed class ResultBuffer(params TypedValue[] values) : IDisposable
+public sealed class ResultBuffer(params TypedValue[] values)
 {
     public TypedValue[] AsArray() => (TypedValue[])values.Clone();
-
-    public void Dispose()
-    {
-    }
 }
 
-public abstract class DBObject : IDisposable
+public abstract class DBObject
 {
     private ResultBuffer? _xData;
 
@@ -118,10 +112,6 @@ public abstract class DBObject : IDisposable
     }
 
     public void Erase() => IsErased = true;
-
-    public void Dispose()
-    {
-    }
 
     internal void AddTo(Database database, ObjectId ownerId)
     {
