@@ -53,8 +53,7 @@ namespace Plant3DOpenEndMarker
                         continue;
                     }
 
-                    string partType;
-                    PartScanClassification classification = PartClassifier.ClassifyPipelinePart(part, out partType);
+                    PartScanClassification classification = PartClassifier.ClassifyPipelinePart(part, out string partType);
 
                     if (classification != PartScanClassification.Eligible)
                     {
