@@ -1,4 +1,5 @@
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Plant3DOpenEndMarker.Licensing;
 using Plant3DOpenEndMarker.Settings;
@@ -21,7 +22,7 @@ public sealed class OpenEndLicenseCommand
     public void ShowTrialStatus()
     {
         Document? document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-        global::Autodesk.AutoCAD.EditorInput.Editor? editor = document?.Editor;
+        Editor? editor = document?.Editor;
         // Access is checked before the editor test, so the check runs even with no open drawing;
         // only the message is skipped.
         LicenseAccessDecision decision = LicenseManager.CheckAccess(consumeTrialUse: false);
@@ -37,7 +38,7 @@ public sealed class OpenEndLicenseCommand
     public void DeactivateLicense()
     {
         Document? document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-        global::Autodesk.AutoCAD.EditorInput.Editor? editor = document?.Editor;
+        Editor? editor = document?.Editor;
         // Deactivation runs even with no active document; without an editor the result is simply
         // not reported.
         DeactivationResult result = LicenseManager.DeactivateCurrentLicense();
