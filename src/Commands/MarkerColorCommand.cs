@@ -45,8 +45,8 @@ namespace Plant3DOpenEndMarker.Commands
                 return;
             }
 
-            Autodesk.AutoCAD.Colors.Color? currentColor = null;
-            Autodesk.AutoCAD.Colors.Color? selectedColor = null;
+            Color? currentColor = null;
+            Color? selectedColor = null;
             try
             {
                 currentColor = MarkerColorSettings.GetColor();
