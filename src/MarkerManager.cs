@@ -142,7 +142,7 @@ internal static class MarkerManager
         }
     }
 
-    private static BlockTableRecord OpenModelSpace(Database database, Transaction transaction)
+    internal static BlockTableRecord OpenModelSpace(Database database, Transaction transaction)
     {
         var blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
         return (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead);

@@ -78,16 +78,18 @@ public abstract class HostTest : IDisposable
 
     internal void Append(params Entity[] entities)
     {
+        using Transaction transaction = Database.TransactionManager.StartTransaction();
+        BlockTableRecord modelSpace = MarkerManager.OpenModelSpace(Database, transaction);
         foreach (Entity entity in entities)
         {
-            ModelSpace().AppendEntity(entity);
+            modelSpace.AppendEntity(entity);
         }
     }
 
     internal List<Entity> Entities()
     {
         using Transaction transaction = Database.TransactionManager.StartTransaction();
-        return ModelSpace().Select(id => (Entity)transaction.GetObject(id, OpenMode.ForRead)).ToList();
+        return MarkerManager.OpenModelSpace(Database, transaction).Select(id => (Entity)transaction.GetObject(id, OpenMode.ForRead)).ToList();
     }
 
     internal List<BlockReference> Markers() => Entities().OfType<BlockReference>().ToList();
@@ -106,12 +108,5 @@ public abstract class HostTest : IDisposable
         probe.Stop();
         RefusingLicenseServer.Start(prefix);
         return prefix;
-    }
-
-    private BlockTableRecord ModelSpace()
-    {
-        using Transaction transaction = Database.TransactionManager.StartTransaction();
-        var blockTable = (BlockTable)transaction.GetObject(Database.BlockTableId, OpenMode.ForRead);
-        return (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead);
     }
 }
